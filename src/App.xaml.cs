@@ -51,6 +51,7 @@ public partial class App : Application
     public static string _titulo_app { get; set; }
     public static string _radioId = "157";
     public static string _ApiKey =  "YOUR_API_KEY";
+    public static string _apiUrl = "https://portal.lorvarix.com/api";
     public static string _stream { get; set; }
 
     public static string _color_primario { get; set; }
@@ -148,7 +149,7 @@ public partial class App : Application
 
         try  
         { 
-            string URL = "https://portal.streamhost.example/api/mobile/infoRadio?radio=" + _radioId;
+            string URL = _apiUrl + "/mobile/infoRadio?radio=" + _radioId;
 
             using (var httpClient = new HttpClient())
             {

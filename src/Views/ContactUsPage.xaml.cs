@@ -181,7 +181,7 @@ public partial class ContactUsPage : ContentPage
                 return;
             }
 
-            var url = "https://portal.example/api/mobile/contactForm";
+            var url = App._apiUrl + "/mobile/contactForm";
 
             // Datos que deseas enviar en el cuerpo de la solicitud
             var formContent = new Dictionary<string, string>

@@ -121,7 +121,7 @@ public partial class HomeCarMode : ContentPage
     {
         try
         {
-            string url = "https://portal.radio-metadata.example/api/mobile/metaData?radio=" + App._radioId;
+            string url = App._apiUrl + "/mobile/metaData?radio=" + App._radioId;
 
             using (HttpClient httpClient = new HttpClient())
             {

@@ -282,7 +282,7 @@ public partial class HomePage1 : ContentPage
     private async Task UpdateDetails()
     {
         // A new HttpClient is created on each 15-second tick and disposed after the request.
-        string metadataUri = "https://portal.radio-panel.example/api/mobile/metaData?radio=" + App._radioId;
+        string metadataUri = App._apiUrl + "/mobile/metaData?radio=" + App._radioId;
 
         try
         {
@@ -370,7 +370,7 @@ public partial class HomePage1 : ContentPage
     private async Task registerDeviceToken()
     {
 
-        string metadataUri = "https://portal.radio-panel.example/api/mobile/registerDeviceToken";
+        string metadataUri = App._apiUrl + "/mobile/registerDeviceToken";
 
         try
         {
@@ -471,7 +471,11 @@ public partial class HomePage1 : ContentPage
                 // FinishAffinity finishes this activity and the ones below it in the task, on
                 // Android only. The players are stopped first so audio does not outlive the
                 // activities.
+#if ANDROID
                 Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.FinishAffinity();
+#else
+                Application.Current.Quit();
+#endif
 
             }
         }

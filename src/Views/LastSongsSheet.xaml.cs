@@ -24,7 +24,7 @@ public partial class LastSongsSheet : BottomSheet
         try
         {
 
-            string apiUrl = "https://portal.radiostream.example/api/mobile/lastSongs?radio=" + App._radioId + "";
+            string apiUrl = App._apiUrl + "/mobile/lastSongs?radio=" + App._radioId + "";
             using (var httpClient = new HttpClient())
             {
                 // Configurar la cabecera X-API-KEY
@@ -239,7 +239,7 @@ public partial class LastSongsSheet : BottomSheet
             // lastSongsGeneral is replaced on every load, so the row index N must refer to the
             // same list the grid was built from.
             var lastSongs = lastSongsGeneral;
-            string apiUrl = "https://portal.radiostream.example/api/mobile/notifyLikeDislike";
+            string apiUrl = App._apiUrl + "/mobile/notifyLikeDislike";
 
             var requestBody = new Dictionary<string, string>
         {

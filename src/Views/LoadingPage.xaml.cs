@@ -1,4 +1,3 @@
-using RadioOnline.Helpers;
 
 namespace RadioOnline.Views;
 

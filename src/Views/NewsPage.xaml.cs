@@ -39,7 +39,7 @@ public partial class NewsPage : ContentPage
 		mainActivityIndicator.IsRunning = true;
 		loadMore.IsVisible = false;
         try {
-			string apiUrl = "https://portal.lorvarix.com/api/mobile/getNewsContent?radio=" + App._radioId;
+			string apiUrl = App._apiUrl + "/mobile/getNewsContent?radio=" + App._radioId;
 			using (HttpClient httpClient = new HttpClient()) {
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);
 				HttpResponseMessage response = await httpClient.GetAsync(apiUrl);
@@ -116,7 +116,7 @@ public partial class NewsPage : ContentPage
 		}
 		try
 		{
-			var apiUrl = $"https://portal.lorvarix.com/api/mobile/getMoreNews?radio={App._radioId}&category={selectedCategory}&page={counterPage}";
+			var apiUrl = $"{App._apiUrl}/mobile/getMoreNews?radio={App._radioId}&category={selectedCategory}&page={counterPage}";
 			using (HttpClient httpClient = new HttpClient()) {
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);
 				HttpResponseMessage response = await httpClient.GetAsync(apiUrl);

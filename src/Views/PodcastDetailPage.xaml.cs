@@ -212,7 +212,12 @@ public partial class PodcastDetailPage : ContentPage
 
                         // The target is the shared Downloads folder under external storage, which
                         // is Android-specific.
+#if ANDROID
                         string fullPath = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, Android.OS.Environment.DirectoryDownloads);
+#else
+                        string fullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                        Directory.CreateDirectory(fullPath);
+#endif
                         string filePath = Path.Combine(fullPath, fileName);
 
                         // Writing an existing name replaces that file.

@@ -42,7 +42,7 @@ public partial class PodcastPage : ContentPage
 
         try
         {
-            string apiUrl = $"https://portal.radio-service.example/api/mobile/infoPodcast?radio={App._radioId}";
+            string apiUrl = $"{App._apiUrl}/mobile/infoPodcast?radio={App._radioId}";
 
             using var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);
@@ -142,7 +142,7 @@ public partial class PodcastPage : ContentPage
 
         try
         {
-            string apiUrl = $"https://portal.radio-service.example/api/mobile/getMorePodcast?radio={App._radioId}&category={selectedCategory}&page={counterPage}";
+            string apiUrl = $"{App._apiUrl}/mobile/getMorePodcast?radio={App._radioId}&category={selectedCategory}&page={counterPage}";
 
             using var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);

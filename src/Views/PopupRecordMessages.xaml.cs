@@ -32,7 +32,7 @@ public partial class PopupRecordMessages : Popup
 
 		try
 		{
-			string requestUri = "https://radio-backend.example/api/mobile/receiveRecordedMessage";
+			string requestUri = App._apiUrl + "/mobile/receiveRecordedMessage";
 
 			using (var formData = new MultipartFormDataContent())
 			{

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using Newtonsoft.Json.Linq;
 using RadioOnline.Controls;
 using RadioOnline.Models;
@@ -56,7 +55,7 @@ public partial class ProgramsPage : ContentPage
         mainActivityIndicator.IsRunning = true;
         try
         {
-            string apiUrl = "https://portal.radio-stations.example/api/mobile/infoPrograms?radio=" + App._radioId;
+            string apiUrl = App._apiUrl + "/mobile/infoPrograms?radio=" + App._radioId;
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);
@@ -219,7 +218,7 @@ public partial class ProgramsPage : ContentPage
                 // The service expects English day names, so the Spanish picker entry is mapped
                 // back, for example "Sábado" to "Saturday".
                 selectedDay = ConvertDayToEnglish(selectedDay);
-                string apiUrl = "https://portal.radio-stations.example/api/mobile/infoProgramDay?radio=" + App._radioId + "&dia=" + selectedDay;
+                string apiUrl = App._apiUrl + "/mobile/infoProgramDay?radio=" + App._radioId + "&dia=" + selectedDay;
                 using (HttpClient httpClient = new HttpClient())
                 {
                     httpClient.DefaultRequestHeaders.Add("X-API-KEY", App._ApiKey);

@@ -33,7 +33,7 @@ public partial class PushNotificationsPage : ContentPage
         try
         {
             // The radio id is appended unencoded, so it must already be valid in a query string.
-            string apiUrl = "https://portal.radiostream.example/api/mobile/infoPushNotifications" + "?radio=" + App._radioId;
+            string apiUrl = App._apiUrl + "/mobile/infoPushNotifications" + "?radio=" + App._radioId;
 
             using (HttpClient httpClient = new HttpClient())
             {

@@ -1,0 +1,9 @@
+namespace RadioOnline.Views;
+
+public partial class NoInternetPage : ContentPage
+{
+    public NoInternetPage()
+    {
+        InitializeComponent();
+    }
+}
