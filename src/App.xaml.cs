@@ -324,9 +324,9 @@ public partial class App : Application
                 {
                     // Registrar la ruta antes de usarla
                     Microsoft.Maui.Controls.Routing.RegisterRoute("PushNotificationsBrowser", typeof(PushNotificationsBrowser));
-                    // title and web_url are inserted unescaped, so characters such as '&' or '?'
-                    // in them change the query string the page receives.
-                    var uri = $"PushNotificationsBrowser?notificationTitle={title}&notificationUrl={web_url}";
+                    // title and web_url are escaped, so characters such as '&' or '?' in them
+                    // reach the page whole.
+                    var uri = $"PushNotificationsBrowser?notificationTitle={Uri.EscapeDataString(title)}&notificationUrl={Uri.EscapeDataString(web_url)}";
                     await Shell.Current.GoToAsync(uri);
                 }
                 catch (Exception ex)

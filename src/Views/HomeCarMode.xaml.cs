@@ -150,10 +150,8 @@ public partial class HomeCarMode : ContentPage
 
                         App.currentImagePlayer = albumImage;
 
-                    // Both artist and title must differ from what is shown before anything
-                    // refreshes; a new song by the same artist, or with the same title, leaves the
-                    // screen and notification unchanged.
-                    if (artist != artistName.Text && title != songName.Text)
+                    // A change in artist or title refreshes the screen and the notification.
+                    if (artist != artistName.Text || title != songName.Text)
                     {
                         // The comparison above reads the labels from this worker thread, while
                         // their new values are only written once this queued action runs.

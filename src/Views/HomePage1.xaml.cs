@@ -82,6 +82,7 @@ public partial class HomePage1 : ContentPage
 
         App.mediaElementStreaming = myMediaElement;
         player.Children.Add(App.mediaElementStreaming);
+        ConfigureEventHandlers();
 
 
         UpdateDetails();
@@ -126,8 +127,8 @@ public partial class HomePage1 : ContentPage
         {
             //Reintentar la reproducción
             btnReproductor.Text = "▶";
-            // Retrying runs only when playback was not stopped by the user. The play button sets
-            // that flag to true whenever it is pressed.
+            // Retrying runs only when playback was not stopped by the user. Starting playback
+            // clears that flag and pausing it sets it.
             App.mediaElementStreaming.Play();
         }
     }
@@ -259,7 +260,7 @@ public partial class HomePage1 : ContentPage
             }
 
             //luego se empieza a reproducir streaming
-            App._playerStopManually = true;
+            App._playerStopManually = false;
             App.mediaElementStreaming.Play();
             btnReproductor.Text = "⏸";
 

@@ -89,12 +89,12 @@ public partial class LastSongsSheet : BottomSheet
             var title = lastSong["title"].ToString();
             var description = lastSong["description"].ToString();
 
-            // "date" is Unix seconds; "hh" is a 12-hour clock with no AM/PM, so 14:05 local shows
-            // as "02:05".
+            // "date" is Unix seconds, shown on a 12-hour clock with AM/PM, so 14:05 local shows
+            // as "02:05 PM".
             var timestamp = long.Parse(lastSong["date"].ToString());
             var dateTime = DateTimeOffset.FromUnixTimeSeconds(timestamp);
             dateTime = dateTime.ToLocalTime();
-            var timeString = dateTime.ToString("hh:mm");
+            var timeString = dateTime.ToString("hh:mm tt");
 
             var imageSong = new Image
             {

@@ -222,6 +222,7 @@ public partial class PodcastDetailPage : ContentPage
 
                         // Writing an existing name replaces that file.
                         File.WriteAllBytes(filePath, fileBytes);
+                        await notifyDownloadPodcast();
 
 						await DisplayAlert("¡Descarga exitosa!", "El Podcast se descargó de manera exitosa en la carpeta de descargas.", "Ok");
 

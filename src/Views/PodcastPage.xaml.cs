@@ -31,8 +31,9 @@ public partial class PodcastPage : ContentPage
 
     protected override void OnAppearing()
     {
-        // Runs on every appearance, also when returning from the detail page, and appends the
-        // latest episodes again without clearing the list.
+        // Runs on every appearance, also when returning from the detail page, so the list is
+        // cleared before the latest episodes are added again.
+        employees.Clear();
         infoPodcast();
     }
 

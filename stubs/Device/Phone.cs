@@ -62,6 +62,7 @@ public class Phone
         {
             phone.MauiApp = MauiProgram.CreateMauiApp();
             phone.App = (Application)phone.MauiApp.Services.GetService(typeof(IApplication))!;
+            phone.App.Handler = new PlatformHandler(new MauiContext(phone.MauiApp.Services));
             ((IApplication)phone.App).CreateWindow(null);
             return Present(null);
         });
@@ -76,7 +77,7 @@ public class Phone
         while (DateTime.Now < until)
         {
             Thread.Sleep(50);
-            if (Volatile.Read(ref inFlight) == 0 && ui.Idle && DateTime.Now - ui.LastWork > TimeSpan.FromMilliseconds(250))
+            if (Volatile.Read(ref inFlight) == 0 && ui.Idle && DateTime.Now - ui.LastWork > TimeSpan.FromMilliseconds(150))
                 return;
         }
     }
@@ -113,7 +114,7 @@ public class Phone
             "back" => Back(),
             "answer" => Answer(Rest(1)),
             "notify" => Notify(Rest(1)),
-            "action" => LocalNotificationCenter.Current.TapAction(int.Parse(Arg(1))) ? "" : "no such action",
+            "action" => LocalNotificationCenter.Current.TapAction(int.Parse(Arg(1))) ? null : "no such action",
             "wait" => null,
             "quit" => Exit(),
             _ => $"unknown command '{words[0]}': show, menu, go, tap, item, type, pick, slide, back, answer, notify, action, wait, quit"
@@ -332,14 +333,25 @@ public class Phone
         }
     }
 
-    [HarmonyPatch(typeof(Application), nameof(Application.Quit))]
-    static class QuitPatch
+    // The platform's side of the application: the MauiContext through which animations find their
+    // manager, and the Quit that ends the app.
+    class PlatformHandler : IElementHandler
     {
-        static bool Prefix()
+        public PlatformHandler(IMauiContext context) => MauiContext = context;
+        public object? PlatformView => null;
+        public IElement? VirtualView { get; private set; }
+        public IMauiContext? MauiContext { get; private set; }
+        public void SetMauiContext(IMauiContext context) => MauiContext = context;
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void DisconnectHandler() => VirtualView = null;
+
+        public void Invoke(string command, object? args)
         {
+            if (command != "Quit")
+                return;
             Console.WriteLine("[app] Quit");
             current!.Exit();
-            return false;
         }
     }
 }

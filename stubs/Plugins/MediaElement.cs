@@ -89,7 +89,8 @@ namespace CommunityToolkit.Maui.Views
             }
             clock.Restart();
             SetState(MediaElementState.Playing);
-            Dispatcher.StartTimer(TimeSpan.FromMilliseconds(250), CheckEnded);
+            if (duration != null)
+                Dispatcher.StartTimer(TimeSpan.FromMilliseconds(250), CheckEnded);
         }
 
         public void Pause()
