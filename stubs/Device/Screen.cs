@@ -167,10 +167,11 @@ public class Screen
     public Element? Find(Page page, string target)
     {
         var shown = Walk(page).ToList();
-        bool Named(Element e) => names.TryGetValue(e, out var n) && n.Equals(target, StringComparison.OrdinalIgnoreCase);
+        var texts = shown.Where(e => e.element is not InputView).ToList();
+        bool Named(Element e) => names.TryGetValue(e, out var n) && n == target;
         string Line(string line) => Regex.Replace(line.Trim(), @"^[\w]+: ", "");
         return shown.FirstOrDefault(e => Named(e.element)).element
-            ?? shown.FirstOrDefault(e => Line(e.line).Trim('[', ']', '*', ' ') == target).element
-            ?? shown.FirstOrDefault(e => Line(e.line).Contains(target, StringComparison.OrdinalIgnoreCase)).element;
+            ?? texts.FirstOrDefault(e => Line(e.line).Trim('[', ']', '*', ' ') == target).element
+            ?? texts.FirstOrDefault(e => Line(e.line).Contains(target, StringComparison.OrdinalIgnoreCase)).element;
     }
 }
