@@ -66,6 +66,8 @@ public class Phone
             ((IApplication)phone.App).CreateWindow(null);
             return Present(null);
         });
+        // The app starts its first requests off the UI thread: give them a moment to begin.
+        Thread.Sleep(500);
         phone.Settle();
         return phone;
     }
@@ -92,6 +94,9 @@ public class Phone
     Page Top => Screen.TopPage() ?? throw new InvalidOperationException("no page");
 
     public string Show() => ui.Invoke(() => screen.Render(Top));
+
+    // Runs work on the UI thread, as the platform runs the app's code.
+    public T Run<T>(Func<T> work) => ui.Invoke(work);
 
     // Runs one command as a person gives it and answers with the screen, or what the command shows.
     public string Do(string command)
@@ -124,7 +129,7 @@ public class Phone
         Settle();
         if (Crash != null)
             throw new InvalidOperationException("the app crashed", Crash);
-        return shown ?? (Quit ? "" : Show());
+        return shown ?? Show();
     }
 
     Shell Shell => Application.Current?.Windows[0].Page as Shell ?? throw new InvalidOperationException("the shell is not shown");
