@@ -25,6 +25,7 @@ public class Phone
     readonly Screen screen = new Screen();
     readonly ActivityListener requests;
     int inFlight;
+    DateTime lastAnswer;
     (TaskCompletionSource<bool> answer, string? accept, string? cancel)? alert;
 
     public MauiApp MauiApp { get; private set; } = null!;
@@ -45,7 +46,11 @@ public class Phone
             ShouldListenTo = source => source.Name == "System.Net.Http",
             Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
             ActivityStarted = _ => Interlocked.Increment(ref inFlight),
-            ActivityStopped = _ => Interlocked.Decrement(ref inFlight)
+            ActivityStopped = _ =>
+            {
+                lastAnswer = DateTime.Now;
+                Interlocked.Decrement(ref inFlight);
+            }
         };
         ActivitySource.AddActivityListener(requests);
     }
@@ -53,6 +58,9 @@ public class Phone
     public static Phone Start(string api, string dataFolder)
     {
         var phone = current = new Phone();
+        // Callers that wait on the UI thread (a test host, the command loop) hold pool threads; the
+        // app's timers and answers must not queue behind them.
+        ThreadPool.SetMinThreads(32, 32);
         Essentials.Install(dataFolder);
         DispatcherProvider.SetCurrent(phone.ui);
         DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new FontSizes());
@@ -72,14 +80,16 @@ public class Phone
         return phone;
     }
 
-    // Waits until no request is open and the UI thread has been quiet for a moment.
+    // Waits until no request is open and the UI thread has been quiet for a moment, the last answer
+    // included: its body is read and handed to the UI thread after the request ends.
     public void Settle(double seconds = 10)
     {
         var until = DateTime.Now.AddSeconds(seconds);
         while (DateTime.Now < until)
         {
             Thread.Sleep(50);
-            if (Volatile.Read(ref inFlight) == 0 && ui.Idle && DateTime.Now - ui.LastWork > TimeSpan.FromMilliseconds(150))
+            var quiet = DateTime.Now - TimeSpan.FromMilliseconds(150);
+            if (Volatile.Read(ref inFlight) == 0 && ui.Idle && ui.LastWork < quiet && lastAnswer < quiet)
                 return;
         }
     }
@@ -353,7 +363,7 @@ public class Phone
 
         public void Invoke(string command, object? args)
         {
-            if (command != "Quit")
+            if (command != "Terminate")
                 return;
             Console.WriteLine("[app] Quit");
             current!.Exit();

@@ -65,6 +65,8 @@ public class Screen
             yield break;
         Name(owner);
         Name(element);
+        if (!names.ContainsKey(element) && !string.IsNullOrEmpty(element.ClassId))
+            names[element] = element.ClassId;
         string pad = new string(' ', depth * 2);
         string name = names.TryGetValue(element, out var n) ? n + ": " : "";
         string tappable = element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? " *" : "";
