@@ -221,13 +221,13 @@ public partial class AppTests : IClassFixture<AppFixture>
         Assert.Equal(3, page.Rows("EpisodiosListView").Count);
 
         var counts = new List<int>();
-        while (!page.Contains("[- Fin del listado -] (disabled)"))
+        for (int i = 0; i < 6 && !page.Contains("[- Fin del listado -] (disabled)"); i++)
             counts.Add((page = Do("tap loadMore")).Rows("EpisodiosListView").Count);
         Assert.Equal(new[] { 6, 9, 11, 11 }, counts);
 
         page = Do("tap Salsa");
         counts = new List<int> { page.Rows("EpisodiosListView").Count };
-        while (!page.Contains("[- Fin del listado -] (disabled)"))
+        for (int i = 0; i < 6 && !page.Contains("[- Fin del listado -] (disabled)"); i++)
             counts.Add((page = Do("tap loadMore")).Rows("EpisodiosListView").Count);
         Assert.Equal(new[] { 3, 6, 7, 7 }, counts);
         Assert.All(page.Rows("EpisodiosListView"), r => Assert.EndsWith("| Salsa", r));
@@ -276,7 +276,7 @@ public partial class AppTests : IClassFixture<AppFixture>
         Assert.Equal(3, page.Rows("MainNews").Count);
 
         var counts = new List<int>();
-        while (!page.Contains("[- Fin del listado -] (disabled)"))
+        for (int i = 0; i < 6 && !page.Contains("[- Fin del listado -] (disabled)"); i++)
             counts.Add((page = Do("tap loadMore")).Rows("MainNews").Count);
         Assert.Equal(new[] { 6, 7, 7 }, counts);
 
