@@ -33,6 +33,7 @@ public class Phone
     public Exception? Crash { get; private set; }
     public bool Quit { get; private set; }
     public event Action? Quitting;
+    public event Action<Exception>? Crashed;
 
     Phone()
     {
@@ -40,6 +41,7 @@ public class Phone
         {
             Crash = ex;
             Console.WriteLine("[crash] " + ex);
+            Crashed?.Invoke(ex);
         };
         requests = new ActivityListener
         {

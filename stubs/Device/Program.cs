@@ -14,6 +14,9 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 
 var phone = Phone.Start(api, data);
 phone.Quitting += () => Environment.Exit(0);
+phone.Crashed += _ => Environment.Exit(1);
+if (phone.Crash != null)
+    return 1;
 Console.WriteLine(phone.Show());
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -22,11 +25,6 @@ while ((line = Console.ReadLine()) != null)
     try
     {
         Console.WriteLine(phone.Do(line));
-    }
-    catch (InvalidOperationException ex) when (phone.Crash != null)
-    {
-        Console.Error.WriteLine(ex.Message);
-        return 1;
     }
     catch (Exception ex) when (ex is ArgumentException or FormatException)
     {
