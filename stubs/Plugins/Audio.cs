@@ -1,5 +1,7 @@
 // Stand-in for Plugin.Maui.Audio, which no registry here serves: the microphone. A recording is a
 // WAV file as long as the time between StartAsync and StopAsync; the microphone here hears silence.
+using RadioOnline.Stubs;
+
 namespace Plugin.Maui.Audio;
 
 public interface IAudioSource
@@ -34,7 +36,6 @@ class FileAudioSource : IAudioSource
 
 class AudioRecorder : IAudioRecorder
 {
-    const int SampleRate = 8000;
     DateTime started;
 
     public Task StartAsync()
@@ -46,25 +47,11 @@ class AudioRecorder : IAudioRecorder
 
     public Task<IAudioSource> StopAsync()
     {
-        int dataSize = (int)((DateTime.Now - started).TotalSeconds * SampleRate) * 2;
+        int dataSize = (int)((DateTime.Now - started).TotalSeconds * Wav.SampleRate) * 2;
         string path = Path.Combine(Path.GetTempPath(), $"recording-{Guid.NewGuid():N}.wav");
-        using (var writer = new BinaryWriter(File.Create(path)))
-        {
-            writer.Write("RIFF"u8);
-            writer.Write(36 + dataSize);
-            writer.Write("WAVEfmt "u8);
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)1);
-            writer.Write(SampleRate);
-            writer.Write(SampleRate * 2);
-            writer.Write((short)2);
-            writer.Write((short)16);
-            writer.Write("data"u8);
-            writer.Write(dataSize);
-            writer.Write(new byte[dataSize]);
-        }
-        Console.WriteLine($"[microphone] Stopped, {dataSize / 2 / (double)SampleRate:0.0} s in {path}");
+        using (var file = File.Create(path))
+            Wav.Write(file, dataSize, dataSize);
+        Console.WriteLine($"[microphone] Stopped, {dataSize / (double)Wav.ByteRate:0.0} s in {path}");
         return Task.FromResult<IAudioSource>(new FileAudioSource(path));
     }
 }
