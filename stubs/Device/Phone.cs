@@ -192,14 +192,20 @@ public class Phone
         {
             if (e is ViewCell cell && cell.Parent is ListView list)
                 return Row(list, cell);
-            if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
-            {
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
-                    .Invoke(tap, new object?[] { view, null });
+            if (e is View view && SendTapped(view))
                 return null;
-            }
         }
         return $"'{target}' takes no tap";
+    }
+
+    // The view's tap gesture takes the tap, where it has one.
+    static bool SendTapped(View view)
+    {
+        if (view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is not TapGestureRecognizer tap)
+            return false;
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(tap, new object?[] { view, null });
+        return true;
     }
 
     static string? Row(ListView list, Cell cell)
@@ -221,13 +227,8 @@ public class Phone
                 if (number < 1 || number > views.Count)
                     return $"'{name}' has no item {number}";
                 var view = views[number - 1];
-                var tapped = ((IVisualTreeElement)view).GetVisualTreeDescendants().Prepend(view).OfType<View>()
-                    .FirstOrDefault(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
-                if (tapped == null)
-                    return $"the items of '{name}' take no tap";
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!
-                    .Invoke(tapped.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object?[] { tapped, null });
-                return null;
+                return ((IVisualTreeElement)view).GetVisualTreeDescendants().Prepend(view).OfType<View>().Any(SendTapped)
+                    ? null : $"the items of '{name}' take no tap";
             default:
                 return $"no list '{name}'";
         }
