@@ -50,20 +50,20 @@ public class Screen
     public IEnumerable<(Element element, string line)> Walk(Page page)
     {
         names.Clear();
+        Name(page);
         foreach (var item in page.ToolbarItems)
             yield return (item, $"toolbar [{Show(item.Text)}]");
         var roots = new List<Element?> { Shell.GetTitleView(page), (page as ContentPage)?.Content };
         foreach (var root in roots)
             if (root != null)
-                foreach (var entry in Walk(root, page, 0))
+                foreach (var entry in Walk(root, 0))
                     yield return entry;
     }
 
-    IEnumerable<(Element, string)> Walk(Element element, Element owner, int depth)
+    IEnumerable<(Element, string)> Walk(Element element, int depth)
     {
         if (element is VisualElement { IsVisible: false })
             yield break;
-        Name(owner);
         Name(element);
         if (!names.ContainsKey(element) && !string.IsNullOrEmpty(element.ClassId))
             names[element] = element.ClassId;
@@ -110,7 +110,7 @@ public class Screen
                     if (cells[i] is ViewCell cell)
                         yield return (cell.View, $"{pad}  {i + 1}. {Row(cell.View)}");
                 if (list.Footer is View footer)
-                    foreach (var entry in Walk(footer, owner, depth + 1))
+                    foreach (var entry in Walk(footer, depth + 1))
                         yield return entry;
                 yield break;
             case CollectionView collection:
@@ -121,7 +121,7 @@ public class Screen
                 yield break;
         }
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
-            foreach (var entry in Walk(child, owner, depth + (tappable != "" ? 1 : 0)))
+            foreach (var entry in Walk(child, depth + (tappable != "" ? 1 : 0)))
                 yield return entry;
     }
 
@@ -143,7 +143,7 @@ public class Screen
         return made;
     }
 
-    string Row(Element view) => string.Join(" | ", Walk(view, view, 0).Select(e => e.Item2.Trim()).Where(t => !t.StartsWith("image:")));
+    string Row(Element view) => string.Join(" | ", Walk(view, 0).Select(e => e.Item2.Trim()).Where(t => !t.StartsWith("image:")));
 
     static string Text(Label label) =>
         Show(label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text);
