@@ -272,8 +272,7 @@ public partial class App : Application
 
 
             // AppShell is set even when status is not "True", leaving the static settings null;
-            // any exception before this point skips it and the LoadingPage stays shown, because
-            // the catch only logs.
+            // any exception before this point skips it, and the catch shows NoInternetPage instead.
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 // Cambiar MainPage a AppShell
@@ -284,6 +283,12 @@ public partial class App : Application
         {
             // Manejar errores de la solicitud GET
             Console.WriteLine("Error: " + ex.ToString());
+            // Without the station's data there is no shell to show, so the loading page gives way
+            // to the no-connection page.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                MainPage = new NoInternetPage();
+            });
         }
     }
 
@@ -339,7 +344,7 @@ public partial class App : Application
             {
                 Notificaciones newNotificacion = new Notificaciones()
                 {
-                    Id = int.Parse(notification_id),
+                    Id = int.TryParse(notification_id, out int id) ? id : 0,
                     Titulo = title,
                     Descripcion = description,
                     Imagen = image,
@@ -366,9 +371,9 @@ public partial class App : Application
 
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Console.WriteLine("Error al abrir la notificación: " + ex);
         }
     }
 

@@ -149,7 +149,7 @@ public partial class ContactUsPage : ContentPage
         try
         {
             // Crear un objeto Uri para abrir una conversación en WhatsApp
-            var uri = new Uri($"https://api.whatsapp.com/send?phone={App._whatsapp}&text=Hola%20amigos%20de%20{App._titulo_app}!%20Me%20gustar%C3%ADa%20obtener%20informaci%C3%B3n%20sobre%20...");
+            var uri = new Uri($"https://api.whatsapp.com/send?phone={App._whatsapp}&text=Hola%20amigos%20de%20{Uri.EscapeDataString(App._titulo_app)}!%20Me%20gustar%C3%ADa%20obtener%20informaci%C3%B3n%20sobre%20...");
 
             // Abrir la URL generada
             await Browser.Default.OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
@@ -171,10 +171,10 @@ public partial class ContactUsPage : ContentPage
                 return;
             }
 
-            string emailPattern = @"^[\w-\.]+@([\w-]+\.)+[\w-]{2,4}$";
+            string emailPattern = @"^[\w\.+-]+@([\w-]+\.)+[\w-]{2,}$";
 
-            // The pattern allows only a 2 to 4 character final label, so an address with a longer
-            // top-level domain is rejected here.
+            // The final label needs at least 2 characters, and the part before '@' may hold '.',
+            // '+' and '-' besides letters and digits.
             if (!Regex.IsMatch(email.Text, emailPattern))
             {
                 App.mostrarNotificacionGlobal("Por favor, introduce un email válido.");
@@ -211,7 +211,7 @@ public partial class ContactUsPage : ContentPage
                 // Leer el contenido de la respuesta
                 var jObject = JObject.Parse(await response.Content.ReadAsStringAsync());
                 // The hard cast throws when the response JSON has no "status" key; the outer catch
-                // then swallows it, so the user sees no message.
+                // then tells the user that the message was not sent.
                 var status = (Boolean)jObject["status"];
                 var message = (string)jObject["message"];
 
@@ -227,13 +227,17 @@ public partial class ContactUsPage : ContentPage
                     App.mostrarNotificacionGlobal(message);
                     return;
                 }
+
+                // A refused form keeps what the listener typed and shows the server's reason.
+                App.mostrarNotificacionGlobal(message);
             }
         }
         catch (Exception ex)
         {
-            // Network, parse and cast failures all end here: they are written to the console and
-            // the page stays silent.
-            Console.WriteLine("Error en Metadata: " + ex);
+            // Network, parse and cast failures all end here: the fields are kept and the listener
+            // is told that the message was not sent.
+            Console.WriteLine("Error en contactForm: " + ex);
+            App.mostrarNotificacionGlobal("Se presentó un error al enviar el mensaje.");
         }
     }
 }

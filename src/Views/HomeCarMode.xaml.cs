@@ -10,6 +10,7 @@ public partial class HomeCarMode : ContentPage
     string _songName;
     string _artistName;
     string _songImage;
+    IDispatcherTimer timer;
 
     public HomeCarMode(string songNameIn, string artistNameIn, string songImageIn)
     {
@@ -34,12 +35,13 @@ public partial class HomeCarMode : ContentPage
         songImage.Source = _songImage;
 
         var displayInfo = DeviceDisplay.MainDisplayInfo;
-        float width = (float)displayInfo.Width;
+        float width = (float)(displayInfo.Width / displayInfo.Density);
 
         btnReproductor.BackgroundColor = Color.FromArgb(App._color_primario);
 
-        // Screens up to 720 wide get a button frame a quarter of the width; wider screens get a
-        // sixth with a smaller icon. A width of 0 leaves the XAML sizes in place.
+        // Screens up to 720 units wide (pixels over density) get a button frame a quarter of the
+        // width; wider screens get a sixth with a smaller icon. A width of 0 leaves the XAML sizes
+        // in place.
         if (width > 0 && width <= 720)
         {
             // The corner radius equals the full frame width here, and is twice the frame width in
@@ -63,7 +65,8 @@ public partial class HomeCarMode : ContentPage
         bool audio_out = Preferences.Get("reproduccion_automatica", false);
 
         //Load IS Songs And MetaData Timer
-        var timer = this.Dispatcher.CreateTimer();
+        // It polls while the page is shown: leaving stops it and coming back starts it again.
+        timer = this.Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(15);
         timer.Tick += async (s, e) =>
         {
@@ -77,6 +80,7 @@ public partial class HomeCarMode : ContentPage
 
     protected override void OnAppearing()
     {
+        timer.Start();
     }
 
     /// <summary>
@@ -86,6 +90,7 @@ public partial class HomeCarMode : ContentPage
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
+        timer.Stop();
         if (App.mediaElementStreaming.CurrentState == MediaElementState.Paused || App.mediaElementStreaming.CurrentState == MediaElementState.Stopped)
         {
             Preferences.Set("reproduccion_automatica", false);

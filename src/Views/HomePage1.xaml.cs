@@ -30,11 +30,11 @@ public partial class HomePage1 : ContentPage
         //Al usar WindowSizeChanged no funcionaba bien en todos los dispositivos (Cel)
         //Ese evento es más para tablets o pcs con responsive
         var mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
-        var balanceWidth = mainDisplayInfo.Width;
+        var balanceWidth = mainDisplayInfo.Width / mainDisplayInfo.Density;
 
-        // Width is in physical pixels, not device-independent units. The 720 threshold below
-        // therefore compares pixels. For example, a 720-pixel-wide phone gets a corner radius of
-        // 180.
+        // Width is in device-independent units, the physical pixels over the density, so the 720
+        // threshold below tells phones from tablets. For example, a 360-unit-wide phone gets a
+        // corner radius of 90.
         albumFrame.CornerRadius = (float)balanceWidth / 4;
         btnReproductor.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(App._color_primario);
 
@@ -43,8 +43,8 @@ public partial class HomePage1 : ContentPage
         {
             reproduciendoAhoraTitle.IsVisible = false;
 
-            // On narrow screens the sizes scale with width. For example, at 720 pixels the title
-            // is 45, the artist 30, the button frame 180 and the play glyph 90.
+            // On narrow screens the sizes scale with width. For example, at 360 units the title
+            // is 22.5, the artist 15, the button frame 90 and the play glyph 45.
             songName.FontSize = (float)balanceWidth / 16;
             artistName.FontSize = (float)balanceWidth / 24;
             frameReproductor.CornerRadius = (float)balanceWidth / 4;
@@ -57,7 +57,7 @@ public partial class HomePage1 : ContentPage
             reproduciendoAhoraTitle.IsVisible = true;
 
             // On wide screens the frame is width/12 and its corner radius width/6. For example, at
-            // 1440 pixels that gives a 120 frame with a radius of 240 and a 80 glyph.
+            // 1440 units that gives a 120 frame with a radius of 240 and a 80 glyph.
             frameReproductor.CornerRadius = (float)balanceWidth / 6;
             frameReproductor.WidthRequest = (float)balanceWidth / 12;
             frameReproductor.HeightRequest = (float)balanceWidth / 12;
@@ -147,8 +147,8 @@ public partial class HomePage1 : ContentPage
 
     protected override void OnAppearing()
     {
-        // GetToken is async void, so registration continues after the page appears and its errors
-        // are not observed here.
+        // GetToken is async void, so registration continues after the page appears; it catches
+        // its own errors.
         GetToken();
 
         if (string.IsNullOrEmpty(App.currentImagePlayer))
@@ -203,13 +203,21 @@ public partial class HomePage1 : ContentPage
 
     async void GetToken()
     {
-        await CrossFirebaseCloudMessaging.Current.CheckIfValidAsync();
-        Token = await CrossFirebaseCloudMessaging.Current.GetTokenAsync();
+        try
+        {
+            await CrossFirebaseCloudMessaging.Current.CheckIfValidAsync();
+            Token = await CrossFirebaseCloudMessaging.Current.GetTokenAsync();
 
-        Console.WriteLine("Token Firebase obtenido");
+            Console.WriteLine("Token Firebase obtenido");
 
-        // Registration needs the token, so it must run after GetTokenAsync completes.
-        await registerDeviceToken();
+            // Registration needs the token, so it must run after GetTokenAsync completes.
+            await registerDeviceToken();
+        }
+        catch (Exception ex)
+        {
+            // A device whose push service is missing or fails gets no token and stays unregistered.
+            Console.WriteLine("Error en Token Firebase: " + ex);
+        }
     }
 
     private async void StartBlinkAnimation()
@@ -329,7 +337,7 @@ public partial class HomePage1 : ContentPage
                         });
 
                         // The fixed NotificationId means each new song replaces the previous
-                        // notification instead of stacking. It is scheduled 5 seconds ahead.
+                        // notification instead of stacking. It is shown once, 5 seconds ahead.
                         var notification = new NotificationRequest
                         {
                             CategoryType = NotificationCategoryType.Alarm,
@@ -340,7 +348,6 @@ public partial class HomePage1 : ContentPage
                             Schedule =
                             {
                                 NotifyTime = DateTime.Now.AddSeconds(5),
-                                NotifyRepeatInterval = TimeSpan.FromDays(1),
                             }
 
 
@@ -354,8 +361,9 @@ public partial class HomePage1 : ContentPage
 
             // The sleep-timer check runs here so the 15-second poll also enforces it. The app can
             // therefore close up to one interval after the saved time, and a failed request skips
-            // the check for that tick.
-            CloseApplication();
+            // the check for that tick. It stops the players and closes the app, so it runs on the
+            // main thread.
+            MainThread.BeginInvokeOnMainThread(CloseApplication);
 
 
 

@@ -36,6 +36,13 @@ public partial class NewsPage : ContentPage
 	private async void LoadNewsContent() {
 		TheCategories.Clear();
 		TheNews.Clear();
+		// The latest news are the unfiltered list, so paging starts over with no category.
+		selectedCategory = null;
+		counterPage = 0;
+		restartPage = false;
+		loadMore.Text = "Cargar más";
+		loadMore.BackgroundColor = Color.FromRgba(App._color_primario);
+		loadMore.IsEnabled = true;
 		mainActivityIndicator.IsRunning = true;
 		loadMore.IsVisible = false;
         try {

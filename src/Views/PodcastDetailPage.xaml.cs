@@ -12,6 +12,8 @@ namespace RadioOnline.Views;
 public partial class PodcastDetailPage : ContentPage
 {
     private bool isProgrammaticChange;
+    private bool isDragging;
+    private IDispatcherTimer timer;
     private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
     private IFileSaver fileSaver;
 	private Episodios episodio;
@@ -54,10 +56,10 @@ public partial class PodcastDetailPage : ContentPage
 				App.mediaElementPodcast.Speed = 1d;
 			} else
 			{
-				// The same episode keeps playing. The play and speed labels are restored from the
-				// element's state so they match what is playing.
-				controlButton.Text = "⏸";
-				speedButton.Text = App.mediaElementPodcast.Speed.ToString() + "X"; ;
+				// The same episode is kept as it is. The play and speed labels are restored from the
+				// element's state so they match it.
+				controlButton.Text = App.mediaElementPodcast.CurrentState == MediaElementState.Playing ? "⏸" : "▶";
+				speedButton.Text = App.mediaElementPodcast.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture) + "X"; ;
 			}
 		} else
 		{
@@ -73,18 +75,34 @@ public partial class PodcastDetailPage : ContentPage
 
 		// Timer to update progress
 
-		var timer = Dispatcher.CreateTimer();
+		timer = Dispatcher.CreateTimer();
 		timer.Interval = TimeSpan.FromSeconds(1);
-		// The timer polls the position once a second. The tick routes through UpdateSliderInfo.
+		// The timer polls the position once a second while the page is shown. The tick routes
+		// through UpdateSliderInfo.
 		timer.Tick += (s, e) => UpdateSliderInfo();
 		timer.Start();
 
+	}
+
+	protected override void OnAppearing()
+	{
+		base.OnAppearing();
+		timer.Start();
+	}
+
+	protected override void OnDisappearing()
+	{
+		base.OnDisappearing();
+		timer.Stop();
 	}
 
 	private async void UpdateSliderInfo()
 	{
 		MainThread.BeginInvokeOnMainThread(() =>
 		{
+			// While the listener drags the thumb, the position is left to the drag.
+			if (isDragging)
+				return;
 			// The flag marks this slider update as code-driven, so OnSliderValueChanged does not
 			// seek back to the position it just read.
 			isProgrammaticChange = true;
@@ -167,11 +185,13 @@ public partial class PodcastDetailPage : ContentPage
 
     private void sliderControl_DragStarted(object sender, EventArgs e)
     {
+        isDragging = true;
         currentTime.FontSize = 26;
     }
 
     private void sliderControl_DragCompleted(object sender, EventArgs e)
     {
+        isDragging = false;
         currentTime.FontSize = 14;
 		// Releasing the slider always resumes playback, even if the episode was paused before the
 		// drag.
@@ -249,6 +269,7 @@ public partial class PodcastDetailPage : ContentPage
 				downloadGrid.IsVisible = false;
 				downloadIndicator.IsVisible = false;
 				downloadIndicator.IsRunning = false;
+				await DisplayAlert("Error", "Se ha presentado un error al descargar el archivo. Verifique los permisos e intente de nuevo.", "Ok");
 			}
 		}
 			else

@@ -40,6 +40,13 @@ public partial class PodcastPage : ContentPage
     private async Task infoPodcast()
     {
         mainActivityIndicator.IsRunning = true;
+        // The latest episodes are the unfiltered list, so paging starts over with no category.
+        selectedCategory = null;
+        counterPage = 0;
+        restartPage = false;
+        loadMore.Text = "- Cargar más -";
+        loadMore.BackgroundColor = Color.FromRgba(App._color_primario);
+        loadMore.IsEnabled = true;
 
         try
         {
@@ -159,7 +166,7 @@ public partial class PodcastPage : ContentPage
                 lastEpisodies = json["data"]["morePodcast"];
 
                 // An empty array or a non-array value ends paging: the button stays visible but
-                // disabled and greyed, and only a category tap restores its text and colour.
+                // disabled and greyed until a category tap or infoPodcast restores it.
                 if (lastEpisodies.Type == JTokenType.Array && lastEpisodies.HasValues)
                 {
                     loadMore.IsVisible = true;
@@ -204,8 +211,8 @@ public partial class PodcastPage : ContentPage
         if (frame.BindingContext is CategoriasPodcast tappedItem)
         {
             // Tapping the already selected category reloads the unfiltered show: the list is
-            // emptied and infoPodcast refills it with the latest episodes. selectedCategory keeps
-            // its old value, so later load-more calls still send that category.
+            // emptied and infoPodcast refills it with the latest episodes and clears the category,
+            // so later load-more calls page through all episodes.
             if (previousSelectedFrame == frame)
             {
                 employees.Clear();

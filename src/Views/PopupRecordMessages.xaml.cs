@@ -104,8 +104,9 @@ public partial class PopupRecordMessages : Popup
 		}
 		catch (Exception ex)
 		{
-			// Failures only reach the console, and no toast is shown for them.
-			Console.WriteLine("Error en Metadata: " + ex);
+			// Failures are written to the console and the listener is told the message was not sent.
+			Console.WriteLine("Error en receiveRecordedMessage: " + ex);
+			await Toast.Make("Se presentó un error al enviar la grabación.", CommunityToolkit.Maui.Core.ToastDuration.Short, 14).Show(cancellationTokenSource.Token);
 		}
 
 		formUpload.IsVisible = true;

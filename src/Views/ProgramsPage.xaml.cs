@@ -38,10 +38,8 @@ public partial class ProgramsPage : ContentPage
 
     protected override void OnAppearing()
     {
-        // Both this method and the picker handler fill the same collection without clearing first
-        // on one side, so clearing here stops today's list from piling up each time the page
-        // reappears.
-        employees.Clear(); // Limpiar la colección antes de añadir nuevos elementos
+        // Both this method and the picker handler fill the same collection; each load replaces
+        // it, and this one only while the picker shows today, so a picked day stays on screen.
         infoPrograms();
     }
 
@@ -143,9 +141,8 @@ public partial class ProgramsPage : ContentPage
                         tituloProgramaSiguiente.IsVisible = false;
                         ProgramaSiguienteFrame.IsVisible = false;
                     }
-                    // "programas_hoy" is appended to the collection the weekly list shows, next to
-                    // whatever the picker has already loaded.
-                    if (json["data"]["programas_hoy"].Type != JTokenType.Null)
+                    // "programas_hoy" replaces the weekly list only while the picker shows today.
+                    if (json["data"]["programas_hoy"].Type != JTokenType.Null && (string)dayPicker.SelectedItem == ConvertDayToSpanish(DateTime.Now.DayOfWeek.ToString()))
                     {
                         programasHoy = json["data"]["programas_hoy"];
                         AddProgramsToGrid(programasHoy);
@@ -167,10 +164,12 @@ public partial class ProgramsPage : ContentPage
 
     /// <summary>
     /// The token must be an array whose items deserialize into Programas; a null result from
-    /// ToObject would throw in the loop and be caught by the caller.
+    /// ToObject would throw in the loop and be caught by the caller. The list is cleared first,
+    /// so two loads that overlap never show a day twice.
     /// </summary>
     private void AddProgramsToGrid(JToken programas)
     {
+        employees.Clear(); // Limpiar la colección antes de añadir nuevos elementos
         var programasList = programas.ToObject<List<Programas>>();
         foreach (var programas2 in programasList)
         {

@@ -21,8 +21,8 @@ public partial class PushNotificationsPage : ContentPage
 
     protected override void OnAppearing()
     {
-        // Clearing first stops entries from piling up each time the page reappears; the load after
-        // it is not awaited, so the list fills later.
+        // Clearing first empties the list while it loads; the load after it is not awaited, so the
+        // list fills later, and it clears again before adding so two loads never add twice.
         notification.Clear();
         infoPushNotifications();
     }
@@ -64,6 +64,7 @@ public partial class PushNotificationsPage : ContentPage
     {
         var list_notifications = notifications.ToObject<List<Notificaciones>>();
 
+        notification.Clear();
         foreach (var not in list_notifications)
         {
             notification.Add(not);

@@ -155,10 +155,10 @@ namespace RadioOnline.Views
             _timer2.Tick += async (s, e) =>
             {
                 // Cambia el brillo del icono del micrófono aquí
-                await Task.Run(() =>
+                await MainThread.InvokeOnMainThreadAsync(() =>
                 {
-                    // This reads the button text from a worker thread, and only the writes are
-                    // sent back to the main thread.
+                    // The text is read and written on the main thread at once, so no blink can be
+                    // left queued to overwrite the glyph that StopRecording sets.
                     if (recordButton.Text == "")
                     {
                         MainThread.BeginInvokeOnMainThread(() =>
@@ -206,8 +206,10 @@ namespace RadioOnline.Views
             // the file path is known.
             var audioRecordMessage = await _audioRecorder.StopAsync();
             // The path is stored only when the recorded audio is backed by a FileStream. Otherwise
-            // the previous value of App._archivorecordMessage is kept.
-            if (audioRecordMessage.GetAudioStream() is FileStream audioRecordMessageStream)
+            // the previous value of App._archivorecordMessage is kept. The stream is only opened
+            // for its name, and is closed again.
+            using var audioStream = audioRecordMessage.GetAudioStream();
+            if (audioStream is FileStream audioRecordMessageStream)
             {
                 App._archivorecordMessage = audioRecordMessageStream.Name;
             }

@@ -103,11 +103,11 @@ public class DeviceConnectivity : IConnectivity
     public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
 }
 
-// A phone screen 720 px wide.
+// A phone screen 1080 px wide at a density of 2.75, so 392 units.
 class DeviceScreen : IDeviceDisplay
 {
     public bool KeepScreenOn { get; set; }
-    public DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(720, 1600, 2, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
+    public DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(1080, 2400, 2.75, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
     public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
 }
 

@@ -1,7 +1,8 @@
 // Stand-in for CommunityToolkit.Maui.MediaElement, which no registry here serves: the sound output.
 // Play opens the source (a file that exists, or a URL whose HTTP answer is 2xx) and plays it, else
 // fails; the position moves with the clock times the speed. A WAV file's header gives the duration,
-// and reaching it ends the media. Each change of state prints "[player] <state> <source>".
+// and reaching it ends the media. Each change of state prints "[player] <state> <source>". Like a
+// platform player, it takes Play, Pause, Stop and SeekTo on the UI thread only.
 using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.Maui.Controls;
 using System.Diagnostics;
@@ -74,6 +75,7 @@ namespace CommunityToolkit.Maui.Views
 
         public async void Play()
         {
+            OnUiThread();
             if (source == null || state == MediaElementState.Playing)
                 return;
             int attempt = ++opening;
@@ -95,6 +97,7 @@ namespace CommunityToolkit.Maui.Views
 
         public void Pause()
         {
+            OnUiThread();
             if (state != MediaElementState.Playing)
                 return;
             position = Position;
@@ -104,6 +107,7 @@ namespace CommunityToolkit.Maui.Views
 
         public void Stop()
         {
+            OnUiThread();
             opening++;
             position = TimeSpan.Zero;
             clock.Reset();
@@ -113,6 +117,7 @@ namespace CommunityToolkit.Maui.Views
 
         public Task SeekTo(TimeSpan to, CancellationToken token = default)
         {
+            OnUiThread();
             if (to < TimeSpan.Zero)
                 to = TimeSpan.Zero;
             if (duration is TimeSpan end && to > end)
@@ -121,6 +126,12 @@ namespace CommunityToolkit.Maui.Views
             if (state == MediaElementState.Playing)
                 clock.Restart();
             return Task.CompletedTask;
+        }
+
+        void OnUiThread()
+        {
+            if (Dispatcher.IsDispatchRequired)
+                throw new InvalidOperationException("The player is used off the UI thread.");
         }
 
         bool CheckEnded()

@@ -5,6 +5,7 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using Plugin.Firebase.CloudMessaging;
+using Plugin.LocalNotification;
 
 namespace RadioOnline.Tests;
 
@@ -30,6 +31,21 @@ public partial class AppTests : IClassFixture<AppFixture>
     }
 
     static MediaElementState Stream => App.mediaElementStreaming.CurrentState;
+
+    // Runs a command while the portal does not answer as one: its address gives a bare 404.
+    string Unreachable(string command)
+    {
+        string api = App._apiUrl;
+        App._apiUrl = app.Base + "/caido";
+        try
+        {
+            return Do(command);
+        }
+        finally
+        {
+            App._apiUrl = api;
+        }
+    }
 
     void Pref(string key, object value) => Ui(() =>
     {
@@ -66,9 +82,12 @@ public partial class AppTests : IClassFixture<AppFixture>
     [Fact]
     public void J03_Home_ShowsNowPlaying_NotifiesNewSong_AndItsActionPausesTheStream()
     {
-        string before = Go("Inicio").Value("songName");
+        var home = Go("Inicio");
+        Assert.DoesNotContain("REPRODUCIENDO AHORA", home);
+        string before = home.Value("songName");
         Do("tap btnReproductor");
         Assert.True(app.WaitFor(() => app.Printed(0).Any(l => l.StartsWith("[notification 1337]")), 10));
+        Assert.Null(LocalNotificationCenter.Current.LastShown!.Schedule.NotifyRepeatInterval);
 
         int mark = app.Mark;
         string now = Do("wait 16").Value("songName");
@@ -161,6 +180,10 @@ public partial class AppTests : IClassFixture<AppFixture>
         Do("tap btnReproductor");
         Do("back");
         Assert.False(Ui(() => Preferences.Get("reproduccion_automatica", true)));
+
+        mark = app.Mark;
+        Do("wait 16");
+        Assert.DoesNotContain(app.Printed(mark), l => l.StartsWith("[notification 1000]"));
     }
 
     [Fact]
@@ -208,7 +231,7 @@ public partial class AppTests : IClassFixture<AppFixture>
         Assert.Equal(day, detail.Value("dia"));
         Assert.Equal(rows[1].Split(" | ")[0], detail.Value("nombre"));
 
-        Do("back");
+        Assert.Equal(rows, Do("back").Rows("ProgramasListView"));
         Assert.Equal("AL AIRE TODO EL DÍA", Do("tap nombreProgramaActual").Value("nombre"));
     }
 
@@ -224,6 +247,7 @@ public partial class AppTests : IClassFixture<AppFixture>
         for (int i = 0; i < 6 && !page.Contains("[- Fin del listado -] (disabled)"); i++)
             counts.Add((page = Do("tap loadMore")).Rows("EpisodiosListView").Count);
         Assert.Equal(new[] { 6, 9, 11, 11 }, counts);
+        var latest = page.Rows("EpisodiosListView");
 
         page = Do("tap Salsa");
         counts = new List<int> { page.Rows("EpisodiosListView").Count };
@@ -235,6 +259,7 @@ public partial class AppTests : IClassFixture<AppFixture>
         var all = Do("tap Salsa").Rows("EpisodiosListView");
         Assert.Equal(3, all.Count);
         Assert.Contains(all, r => !r.EndsWith("| Salsa"));
+        Assert.Equal(latest.Take(6), Do("tap loadMore").Rows("EpisodiosListView"));
     }
 
     [Fact]
@@ -284,11 +309,13 @@ public partial class AppTests : IClassFixture<AppFixture>
         Assert.Equal(2, sports.Count);
         Assert.All(sports, r => Assert.Contains("Deportes", r));
         Assert.Equal(3, Do("tap Deportes").Rows("MainNews").Count);
+        Assert.Equal(6, Do("tap loadMore").Rows("MainNews").Count);
 
         var article = Do("item MainNews 1");
         Assert.Equal("https://www.radioonline157.example/noticias/501", article.Value("webView").Replace("web: ", ""));
         Assert.Contains("webView", Do("tap Adelante"));
         Assert.Contains("MainNews: list:", Do("tap Atrás"));
+        Assert.Equal(6, Do("tap loadMore").Rows("MainNews").Count);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Maui.Core.Primitives;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
@@ -60,6 +61,11 @@ public partial class AppTests
         Do("item EpisodiosListView 1");
 
         Assert.Equal(rows, Do("back").Rows("EpisodiosListView"));
+
+        Do("tap Rock");
+        Do("item EpisodiosListView 1");
+        Do("back");
+        Assert.Equal(6, Do("tap loadMore").Rows("EpisodiosListView").Count);
     }
 
     [Fact]
@@ -79,6 +85,21 @@ public partial class AppTests
 
         Assert.Equal("00:01:16", Do("slide sliderControl 75.6").Value("currentTime"));
         Do("tap controlButton");
+
+        var culture = Ui(() => CultureInfo.CurrentCulture);
+        Ui(() => CultureInfo.CurrentCulture = new CultureInfo("es-CO"));
+        try
+        {
+            Do("tap speedButton");
+            Do("back");
+            Do("tap Rock");
+            Assert.Equal("1.25X", Do("item EpisodiosListView 2").Value("speedButton").TrimEnd(' ', '*'));
+            Assert.Equal("1.5X", Do("tap speedButton").Value("speedButton").TrimEnd(' ', '*'));
+        }
+        finally
+        {
+            Ui(() => CultureInfo.CurrentCulture = culture);
+        }
     }
 
     [Fact]
@@ -92,11 +113,25 @@ public partial class AppTests
         Do("type email ana@correo");
         Do("type mensaje Hola");
         var page = Do("tap Enviar");
+        Assert.Equal("\"ana@correo\" (Email (*))", page.Value("email"));
+
+        Do("type email ana@correo.com");
+        App._ApiKey = "not-the-key";
+        try
+        {
+            Do("tap Enviar");
+        }
+        finally
+        {
+            App._ApiKey = "YOUR_API_KEY";
+        }
+        page = Unreachable("tap Enviar");
 
         var toasts = app.Printed(mark).Where(l => l.StartsWith("[toast]")).ToList();
-        Assert.Equal(new[] { "[toast] Por favor, completa todos los campos.", "[toast] Por favor, introduce un email válido." }, toasts);
+        Assert.Equal(new[] { "[toast] Por favor, completa todos los campos.", "[toast] Por favor, introduce un email válido.",
+            "[toast] API key no válida", "[toast] Se presentó un error al enviar el mensaje." }, toasts);
         Assert.Equal(kept, app.Server.ContactMessages.Count);
-        Assert.Equal("\"ana@correo\" (Email (*))", page.Value("email"));
+        Assert.Equal("\"ana@correo.com\" (Email (*))", page.Value("email"));
     }
 
     [Fact]
@@ -114,7 +149,11 @@ public partial class AppTests
         Assert.Contains("[toast] El campo Nombre es obligatorio", app.Printed(mark));
         Assert.Equal(sent, app.Server.RecordedMessages.Count);
         Assert.Contains("inputNombre", popup);
-        Do("tap Cancelar");
+
+        Do("type inputNombre Ana");
+        Unreachable("tap Enviar");
+        Assert.Contains("[toast] Se presentó un error al enviar la grabación.", app.Printed(mark));
+        Assert.Equal(sent, app.Server.RecordedMessages.Count);
     }
 
     [Fact]
@@ -137,17 +176,25 @@ public partial class AppTests
     [Fact]
     public void Z_Start_OfflineShowsTheNoInternetPage()
     {
-        DeviceConnectivity.Forced = NetworkAccess.None;
-        var page = Ui(() =>
+        App Started() => Ui(() =>
         {
             var current = Application.Current;
-            var offline = new App().MainPage;
+            var started = new App();
             Application.Current = current;
-            return offline;
+            return started;
         });
+        DeviceConnectivity.Forced = NetworkAccess.None;
+        var page = Started().MainPage;
         DeviceConnectivity.Forced = NetworkAccess.Internet;
 
         Assert.IsType<NoInternetPage>(page);
         Assert.Contains("Sin conexión a Internet", Ui(() => new Screen().Render(page!)));
+
+        // A start whose request for the station's data is refused ends there too.
+        App._ApiKey = "not-the-key";
+        var refused = Started();
+        bool shown = app.WaitFor(() => Ui(() => refused.MainPage) is NoInternetPage, 5);
+        App._ApiKey = "YOUR_API_KEY";
+        Assert.True(shown);
     }
 }
