@@ -120,9 +120,9 @@ public partial class App : Application
     {
         // Check if the key exists before attempting to set it
         bool keyAutomatica = Preferences.ContainsKey("reproduccion_automatica");
-        bool keyAutomatica2 = Preferences.ContainsKey("temporizador");
+        bool keyTemporizador = Preferences.ContainsKey("temporizador");
 
-        bool keyAutomatica3 = Preferences.ContainsKey("tiempo_temporizador");
+        bool keyTiempoTemporizador = Preferences.ContainsKey("tiempo_temporizador");
 
         if (!keyAutomatica)
         {
@@ -130,12 +130,12 @@ public partial class App : Application
             Preferences.Set("reproduccion_automatica", false); // Or any other default value
         }
 
-        if (!keyAutomatica2)
+        if (!keyTemporizador)
         {
             // If the key doesn't exist, set a default value
             Preferences.Set("temporizador", false); // Or any other default value
         }
-        if (!keyAutomatica3)
+        if (!keyTiempoTemporizador)
         {
             // If the key doesn't exist, set a default value
             Preferences.Set("tiempo_temporizador", "00:00"); // Or any other default value
@@ -163,13 +163,13 @@ public partial class App : Application
 
 
                 JObject jsonResponse = JObject.Parse(responseBody);
-                var responseBodyData2 = jsonResponse.GetValue("status");
+                var responseStatus = jsonResponse.GetValue("status");
 
 
                 // The status field is compared by its text form, so only a JSON boolean true
                 // (which prints as "True") passes; a string "true" or a missing field does not,
                 // and a missing field throws instead.
-                if (responseBodyData2.ToString() == "True")
+                if (responseStatus.ToString() == "True")
                 {
 
 
@@ -220,32 +220,31 @@ public partial class App : Application
                     {
                         var responseBodyMenus = JArray.Parse((responseBody_menus_app.ToString()));
 
-                        foreach (JToken resulta in responseBodyMenus)
+                        foreach (JToken resultado in responseBodyMenus)
                         {
-                            var resultado = (JObject)resulta;
 
                             JToken id_menu;
-                            var responseBodyMenus_id = JObject.Parse((resultado.ToString())).TryGetValue("id", out id_menu);
+                            JObject.Parse((resultado.ToString())).TryGetValue("id", out id_menu);
 
 
                             JToken value_menu;
-                            var responseBodyMenus_menu = JObject.Parse((resultado.ToString())).TryGetValue("menu", out value_menu);
+                            JObject.Parse((resultado.ToString())).TryGetValue("menu", out value_menu);
 
                             
                             JToken value_pagina;
-                            var responseBodyMenus_pagina = JObject.Parse((resultado.ToString())).TryGetValue("pagina", out value_pagina);
+                            JObject.Parse((resultado.ToString())).TryGetValue("pagina", out value_pagina);
 
                             
                             JToken value_icono;
-                            var responseBodyMenus_icono = JObject.Parse((resultado.ToString())).TryGetValue("icono", out value_icono);
+                            JObject.Parse((resultado.ToString())).TryGetValue("icono", out value_icono);
 
                             
                             JToken value_label;
-                            var responseBodyMenus_label = JObject.Parse((resultado.ToString())).TryGetValue("label", out value_label);
+                            JObject.Parse((resultado.ToString())).TryGetValue("label", out value_label);
 
                             
                             JToken value_orden;
-                            var responseBodyMenus_orden = JObject.Parse((resultado.ToString())).TryGetValue("orden", out value_orden);
+                            JObject.Parse((resultado.ToString())).TryGetValue("orden", out value_orden);
 
 
 
