@@ -13,7 +13,7 @@ public partial class AppShell : Shell
         // Menu items must be added before the footer is replaced; both run after
         // InitializeComponent so the XAML resources, header and footer already exist.
         GenerateMenuItems();
-        GenerateSocialButtons(); // Agregamos este método
+        GenerateSocialButtons();
 
     }
 
@@ -28,14 +28,13 @@ public partial class AppShell : Shell
             // The page is created once, eagerly, and the template lambda always returns that same
             // instance instead of building a new one.
             Page page = Activator.CreateInstance(pageType) as Page;
-            string iconCodeString = menu.Icono;
             // Icono is a hex code point such as "f0e2", which becomes the single glyph character
             // 0xF0E2; a non-hex value throws FormatException.
-            string FontAwesome = ((char)Convert.ToInt32(iconCodeString, 16)).ToString();
+            string iconGlyph = ((char)Convert.ToInt32(menu.Icono, 16)).ToString();
             flyoutItemIcon = new FlyoutItemIconFont
             {
                 Title = menu.Label,
-                IconGlyph = FontAwesome,
+                IconGlyph = iconGlyph,
                 Items =
                 {
                     new ShellContent { Route= menu.Label, ContentTemplate = new DataTemplate(() => page) }
@@ -170,7 +169,6 @@ public partial class AppShell : Shell
 
     private async void OnInstagramClickedAsync(object sender, EventArgs e)
     {
-        // Método para abrir Instagram, ya implementado
         await Launcher.OpenAsync(new Uri(App._instagram));
     }
 
