@@ -30,38 +30,38 @@ public partial class HomePage1 : ContentPage
         //Al usar WindowSizeChanged no funcionaba bien en todos los dispositivos (Cel)
         //Ese evento es más para tablets o pcs con responsive
         var mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
-        var balanceWidth = mainDisplayInfo.Width / mainDisplayInfo.Density;
+        float width = (float)(mainDisplayInfo.Width / mainDisplayInfo.Density);
 
         // Width is in device-independent units, the physical pixels over the density, so the 720
         // threshold below tells phones from tablets. For example, a 360-unit-wide phone gets a
         // corner radius of 90.
-        albumFrame.CornerRadius = (float)balanceWidth / 4;
+        albumFrame.CornerRadius = width / 4;
         btnReproductor.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(App._color_primario);
 
         //verificando si es un celular o tablet para aplicar un tamaño u otro al botón de reproductor
-        if ((float)balanceWidth > 0 && (float)balanceWidth <= 720)
+        if (width > 0 && width <= 720)
         {
             reproduciendoAhoraTitle.IsVisible = false;
 
             // On narrow screens the sizes scale with width. For example, at 360 units the title
             // is 22.5, the artist 15, the button frame 90 and the play glyph 45.
-            songName.FontSize = (float)balanceWidth / 16;
-            artistName.FontSize = (float)balanceWidth / 24;
-            frameReproductor.CornerRadius = (float)balanceWidth / 4;
-            frameReproductor.WidthRequest = (float)balanceWidth / 4;
-            frameReproductor.HeightRequest = (float)balanceWidth / 4;
-            btnReproductor.FontSize = (float)balanceWidth / 8;
+            songName.FontSize = width / 16;
+            artistName.FontSize = width / 24;
+            frameReproductor.CornerRadius = width / 4;
+            frameReproductor.WidthRequest = width / 4;
+            frameReproductor.HeightRequest = width / 4;
+            btnReproductor.FontSize = width / 8;
         }
-        else if((float)balanceWidth > 720)
+        else if(width > 720)
         {
             reproduciendoAhoraTitle.IsVisible = true;
 
             // On wide screens the frame is width/12 and its corner radius width/6. For example, at
             // 1440 units that gives a 120 frame with a radius of 240 and a 80 glyph.
-            frameReproductor.CornerRadius = (float)balanceWidth / 6;
-            frameReproductor.WidthRequest = (float)balanceWidth / 12;
-            frameReproductor.HeightRequest = (float)balanceWidth / 12;
-            btnReproductor.FontSize = (float)balanceWidth / 18;
+            frameReproductor.CornerRadius = width / 6;
+            frameReproductor.WidthRequest = width / 12;
+            frameReproductor.HeightRequest = width / 12;
+            btnReproductor.FontSize = width / 18;
         }
 
         shareIcon.TextColor = Microsoft.Maui.Graphics.Color.FromArgb(App._color_primario);
@@ -72,7 +72,7 @@ public partial class HomePage1 : ContentPage
 
         // The element is zero-sized because only its audio is needed. It is stored in
         // App.mediaElementStreaming so other pages can control the same stream.
-        var myMediaElement = new MediaElement()
+        App.mediaElementStreaming = new MediaElement()
         {
             ShouldAutoPlay = confAutoplay,
             Source = MediaSource.FromUri(App._stream),
@@ -80,7 +80,6 @@ public partial class HomePage1 : ContentPage
             WidthRequest = 0,
         };
 
-        App.mediaElementStreaming = myMediaElement;
         player.Children.Add(App.mediaElementStreaming);
         ConfigureEventHandlers();
 
@@ -251,7 +250,7 @@ public partial class HomePage1 : ContentPage
         await Navigation.PushAsync(new HomeCarMode(songName.Text, artistName.Text, _albumImage));
     }
 
-    private void Button_Chomecast_Clicked(object sender, EventArgs e)
+    private void Button_Chromecast_Clicked(object sender, EventArgs e)
     {
     }
 
@@ -379,7 +378,7 @@ public partial class HomePage1 : ContentPage
     private async Task registerDeviceToken()
     {
 
-        string metadataUri = App._apiUrl + "/mobile/registerDeviceToken";
+        string registerDeviceTokenUri = App._apiUrl + "/mobile/registerDeviceToken";
 
         try
         {
@@ -400,7 +399,7 @@ public partial class HomePage1 : ContentPage
                 var content = new FormUrlEncodedContent(values);
 
 
-                var response = await httpClient.PostAsync(metadataUri, content);
+                var response = await httpClient.PostAsync(registerDeviceTokenUri, content);
                 var responseString = await response.Content.ReadAsStringAsync();
 
                 var objects = JObject.Parse(responseString);
@@ -457,10 +456,10 @@ public partial class HomePage1 : ContentPage
         if (Preferences.Get("temporizador", false))
         {
             //Recupera la fecha y hora programadas para el cierre en formato string
-            var ultimaVezGuardado = DateTime.Parse(Preferences.Get("tiempo_temporizador", "2000-01-01"));
+            var horaCierre = DateTime.Parse(Preferences.Get("tiempo_temporizador", "2000-01-01"));
 
             //Si la fecha y hora actuales son mayores o iguales a las guardadas
-            var resultado = DateTime.Compare(DateTime.Now, ultimaVezGuardado);
+            var resultado = DateTime.Compare(DateTime.Now, horaCierre);
 
             // Compare returns a negative number while the current time is still earlier than the
             // saved time. So zero means the saved moment was reached and a positive number means
