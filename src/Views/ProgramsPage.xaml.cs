@@ -7,14 +7,14 @@ namespace RadioOnline.Views;
 
 public partial class ProgramsPage : ContentPage
 {
-    private ObservableCollection<Programas> employees = new ObservableCollection<Programas>();
+    private ObservableCollection<Programas> programasDelDia = new ObservableCollection<Programas>();
     private JToken programasHoy;
 
 
     public ProgramsPage()
 	{
 		InitializeComponent();
-        ProgramasListView.ItemsSource = employees;
+        ProgramasListView.ItemsSource = programasDelDia;
         fondoTituloProgramaSiguiente.BackgroundColor = Color.FromArgb(App._color_primario);
         colorTituloProgramaSiguiente.BackgroundColor = Color.FromArgb(App._color_primario);
         fondoTituloProgramacionSemanal.BackgroundColor = Color.FromArgb(App._color_primario);
@@ -169,11 +169,11 @@ public partial class ProgramsPage : ContentPage
     /// </summary>
     private void AddProgramsToGrid(JToken programas)
     {
-        employees.Clear(); // Limpiar la colección antes de añadir nuevos elementos
+        programasDelDia.Clear(); // Limpiar la colección antes de añadir nuevos elementos
         var programasList = programas.ToObject<List<Programas>>();
-        foreach (var programas2 in programasList)
+        foreach (var programa in programasList)
         {
-            employees.Add(programas2);
+            programasDelDia.Add(programa);
         }
     }
 
@@ -201,7 +201,7 @@ public partial class ProgramsPage : ContentPage
     private async void dayPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
         ProgramasListView.IsVisible = false;
-        employees.Clear(); // Limpiar la colección antes de añadir nuevos elementos
+        programasDelDia.Clear(); // Limpiar la colección antes de añadir nuevos elementos
         mainActivityIndicator.IsVisible = true;
         mainActivityIndicator.IsRunning = true;
         try
