@@ -18,12 +18,12 @@ public partial class PodcastPage : ContentPage
 
     public bool restartPage;
 
-    ObservableCollection<Episodios> employees = new ObservableCollection<Episodios>();
+    ObservableCollection<Episodios> episodios = new ObservableCollection<Episodios>();
 
     public PodcastPage()
     {
         InitializeComponent();
-        EpisodiosListView.ItemsSource = employees;
+        EpisodiosListView.ItemsSource = episodios;
         mainActivityIndicator.Color = Color.FromArgb(App._color_primario);
         mainActivityIndicator2.Color = Color.FromArgb(App._color_primario);
         loadMore.BackgroundColor = Color.FromArgb(App._color_primario);
@@ -33,7 +33,7 @@ public partial class PodcastPage : ContentPage
     {
         // Runs on every appearance, also when returning from the detail page, so the list is
         // cleared before the latest episodes are added again.
-        employees.Clear();
+        episodios.Clear();
         infoPodcast();
     }
 
@@ -94,9 +94,9 @@ public partial class PodcastPage : ContentPage
         // A null or non-array token makes this throw; the calling try blocks catch it.
         var episodioItems = episodies.ToObject<List<Episodios>>();
 
-        foreach (var podcast in episodioItems)
+        foreach (var episodio in episodioItems)
         {
-            employees.Add(podcast);
+            episodios.Add(episodio);
         }
     }
 
@@ -193,7 +193,7 @@ public partial class PodcastPage : ContentPage
         loadMore.IsVisible = true;
     }
 
-    public void mostrarNotificacionAsync(string mensaje)
+    public void mostrarNotificacion(string mensaje)
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
@@ -215,7 +215,7 @@ public partial class PodcastPage : ContentPage
             // so later load-more calls page through all episodes.
             if (previousSelectedFrame == frame)
             {
-                employees.Clear();
+                episodios.Clear();
                 loadMore.IsVisible = false;
                 mainActivityIndicator.IsVisible = true;
                 categoriasStack.IsVisible = false;
@@ -241,7 +241,7 @@ public partial class PodcastPage : ContentPage
             counterPage = 0;
             // Cleared before the first filtered page arrives so episodes from different categories
             // never mix in the list.
-            employees.Clear();
+            episodios.Clear();
             selectedCategory = tappedItem.Id.ToString();
             // Reuses the button handler to fetch the first page; the call is not awaited, so this
             // handler returns before the episodes arrive.
