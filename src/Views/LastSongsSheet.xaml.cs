@@ -24,7 +24,7 @@ public partial class LastSongsSheet : BottomSheet
         try
         {
 
-            string apiUrl = App._apiUrl + "/mobile/lastSongs?radio=" + App._radioId + "";
+            string apiUrl = App._apiUrl + "/mobile/lastSongs?radio=" + App._radioId;
             using (var httpClient = new HttpClient())
             {
                 // Configurar la cabecera X-API-KEY
@@ -238,14 +238,13 @@ public partial class LastSongsSheet : BottomSheet
 
             // lastSongsGeneral is replaced on every load, so the row index N must refer to the
             // same list the grid was built from.
-            var lastSongs = lastSongsGeneral;
             string apiUrl = App._apiUrl + "/mobile/notifyLikeDislike";
 
             var requestBody = new Dictionary<string, string>
         {
-            {"radio", App._radioId+"" },
-            {"title", lastSongs[item]["title"].ToString()+""},
-            {"rating", rating+""},
+            {"radio", App._radioId },
+            {"title", lastSongsGeneral[item]["title"].ToString()},
+            {"rating", rating},
             { "platform", Microsoft.Maui.Devices.DeviceInfo.Current.Platform.ToString() },
             { "os", Microsoft.Maui.Devices.DeviceInfo.Current.VersionString },
             { "devicename", Microsoft.Maui.Devices.DeviceInfo.Current.Name },
@@ -271,7 +270,7 @@ public partial class LastSongsSheet : BottomSheet
                 {
                     // Only a successful status shows the server's message; failures are only
                     // written to the console.
-                    mostrarNotificacionAsync(message);
+                    mostrarNotificacion(message);
                 }
             }
 
@@ -283,7 +282,7 @@ public partial class LastSongsSheet : BottomSheet
 
         }
     }
-    public void mostrarNotificacionAsync(string mensaje)
+    public void mostrarNotificacion(string mensaje)
     {
         // The rating callback may resume off the UI thread, so the toast is marshalled to the main
         // thread before showing.
