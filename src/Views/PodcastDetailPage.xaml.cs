@@ -35,21 +35,21 @@ public partial class PodcastDetailPage : ContentPage
 		this.totalTime.Text = episodio.Duracion;
 		// Throws FormatException unless Duracion is "HH:MM:SS". For example, "01:02:03" gives 3723
 		// seconds.
-		this.sliderControl.Maximum = (double)ConvertToSeconds(episodio.Duracion);
+		this.sliderControl.Maximum = ConvertToSeconds(episodio.Duracion);
 
 		// The podcast player is one shared App-wide element, so it may still hold an episode from
 		// an earlier visit. Sources are compared by their ToString() text.
 		if (App.mediaElementPodcast.Source != null)
 		{
-			var CurrentSongplaying = App.mediaElementPodcast.Source;
-			var newSong = MediaSource.FromUri(episodio.Url);
+			var currentSource = App.mediaElementPodcast.Source;
+			var newSource = MediaSource.FromUri(episodio.Url);
 
-			Console.WriteLine(CurrentSongplaying.ToString());
-			Console.WriteLine(newSong.ToString());
+			Console.WriteLine(currentSource.ToString());
+			Console.WriteLine(newSource.ToString());
 
 			// A different episode stops the old one, loads the new URL and resets speed to 1,
 			// which matches the "1X" default label in the XAML.
-			if (CurrentSongplaying.ToString() != newSong.ToString())
+			if (currentSource.ToString() != newSource.ToString())
 			{
 				App.mediaElementPodcast.Stop();
 				App.mediaElementPodcast.Source = MediaSource.FromUri(episodio.Url);
@@ -59,7 +59,7 @@ public partial class PodcastDetailPage : ContentPage
 				// The same episode is kept as it is. The play and speed labels are restored from the
 				// element's state so they match it.
 				controlButton.Text = App.mediaElementPodcast.CurrentState == MediaElementState.Playing ? "⏸" : "▶";
-				speedButton.Text = App.mediaElementPodcast.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture) + "X"; ;
+				speedButton.Text = App.mediaElementPodcast.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture) + "X";
 			}
 		} else
 		{
@@ -409,9 +409,9 @@ public partial class PodcastDetailPage : ContentPage
 				var formContent = new FormUrlEncodedContent(postData);
 				var response = await httpClient.PostAsync(apiUrl, formContent);
 
-				var responsemanager = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
-				bool status = (bool)responsemanager["status"];
-				string message = (string)responsemanager["message"];
+				var responseJson = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+				bool status = (bool)responseJson["status"];
+				string message = (string)responseJson["message"];
 
 				if (response.IsSuccessStatusCode && status)
 				{
