@@ -17,7 +17,7 @@ namespace RadioOnline.Views
         private bool mediaPlayerPodcastStatus;
 
         private IDispatcherTimer _timer;
-        private IDispatcherTimer _timer2;
+        private IDispatcherTimer _blinkTimer;
 
         private CancellationTokenSource cancellationTokenSource;
 
@@ -150,9 +150,9 @@ namespace RadioOnline.Views
 
 
             // Crea y configura un temporizador que se actualiza cada 0.5 segundos
-            _timer2 = Dispatcher.CreateTimer();
-            _timer2.Interval = TimeSpan.FromSeconds(0.5);
-            _timer2.Tick += async (s, e) =>
+            _blinkTimer = Dispatcher.CreateTimer();
+            _blinkTimer.Interval = TimeSpan.FromSeconds(0.5);
+            _blinkTimer.Tick += async (s, e) =>
             {
                 // Cambia el brillo del icono del micrófono aquí
                 await MainThread.InvokeOnMainThreadAsync(() =>
@@ -176,7 +176,7 @@ namespace RadioOnline.Views
                     }
                 });
             };
-            _timer2.Start();
+            _blinkTimer.Start();
 
         }
 
@@ -188,7 +188,7 @@ namespace RadioOnline.Views
             // Both timers are stopped first so the countdown cannot call StopRecording a second
             // time after the limit is reached.
             _timer.Stop();
-            _timer2.Stop();
+            _blinkTimer.Stop();
 
             recordButton.TextColor = Colors.White;
             recordButton.Text = "▶";
@@ -238,11 +238,11 @@ namespace RadioOnline.Views
 
         private void SendTapGestureRecognizer_TappedAsync(object sender, EventArgs e)
         {
-            var coso = new PopupRecordMessages();
+            var popup = new PopupRecordMessages();
             // The page subscribes to Cancelled so that closing the dialog resets the page the same
             // way cancelling does.
-            coso.Cancelled += OnPopupCancelled;
-            this.ShowPopup(coso);
+            popup.Cancelled += OnPopupCancelled;
+            this.ShowPopup(popup);
 
         }
 
