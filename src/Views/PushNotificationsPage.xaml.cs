@@ -11,19 +11,19 @@ namespace RadioOnline.Views;
 public partial class PushNotificationsPage : ContentPage
 {
     private JToken lastNotifications;
-    private ObservableCollection<Notificaciones> notification = new ObservableCollection<Notificaciones>();
+    private ObservableCollection<Notificaciones> notificaciones = new ObservableCollection<Notificaciones>();
     public PushNotificationsPage()
 	{
 		InitializeComponent();
 
-        NotificacionesListView.ItemsSource = notification;
+        NotificacionesListView.ItemsSource = notificaciones;
     }
 
     protected override void OnAppearing()
     {
         // Clearing first empties the list while it loads; the load after it is not awaited, so the
         // list fills later, and it clears again before adding so two loads never add twice.
-        notification.Clear();
+        notificaciones.Clear();
         infoPushNotifications();
     }
 
@@ -64,13 +64,13 @@ public partial class PushNotificationsPage : ContentPage
     {
         var list_notifications = notifications.ToObject<List<Notificaciones>>();
 
-        notification.Clear();
-        foreach (var not in list_notifications)
+        notificaciones.Clear();
+        foreach (var notificacion in list_notifications)
         {
-            notification.Add(not);
+            notificaciones.Add(notificacion);
         }
         // The empty-notice shares the list's row and shows only when nothing was added.
-        labelNoNotifications.IsVisible = notification.Count == 0;
+        labelNoNotifications.IsVisible = notificaciones.Count == 0;
     }
 
     private void NotificacionesListView_ItemTapped(object sender, ItemTappedEventArgs e)
