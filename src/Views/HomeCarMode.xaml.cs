@@ -62,8 +62,6 @@ public partial class HomeCarMode : ContentPage
         volumeControl.ThumbColor = Color.FromArgb(App._color_primario);
         volumeControl.MinimumTrackColor = Color.FromArgb(App._color_primario);
 
-        bool audio_out = Preferences.Get("reproduccion_automatica", false);
-
         //Load IS Songs And MetaData Timer
         // It polls while the page is shown: leaving stops it and coming back starts it again.
         timer = this.Dispatcher.CreateTimer();
@@ -195,9 +193,7 @@ public partial class HomeCarMode : ContentPage
 
     void OnSliderValueChanged(object sender, ValueChangedEventArgs args)
     {
-        double newValue = args.NewValue;
-
         // The slider's 0 to 1 range maps straight onto the player volume.
-        App.mediaElementStreaming.Volume = newValue;
+        App.mediaElementStreaming.Volume = args.NewValue;
     }
 }
