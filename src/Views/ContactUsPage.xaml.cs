@@ -14,8 +14,6 @@ public partial class ContactUsPage : ContentPage
 	{
 		InitializeComponent();
 
-        var stackMediosTradicionales = this.FindByName<StackLayout>("stackMediosTradicionales");
-
         // Each button is added only when its channel value is non-empty, so unconfigured channels
         // never appear.
         if (!string.IsNullOrEmpty(App._telefono))
@@ -26,7 +24,6 @@ public partial class ContactUsPage : ContentPage
         
         // Social buttons go into the outer stack, below the row of phone and email buttons, in the
         // order added here.
-        var stackRedesSociales = this.FindByName<StackLayout>("stackRedesSociales");
 
         if (!string.IsNullOrEmpty(App._whatsapp))
             AddButtonToStack(stackRedesSociales, "\uF232", "FontAwesomeBrands", "Whatsapp", (Color)Application.Current.Resources["colorWhatsapp"], TapWhatsapp);
